@@ -19,9 +19,7 @@ namespace Klantkaart
         public override void Commit(IDictionary savedState)
         {
             base.Commit(savedState);
-            // TARGETDIR is joined by plain concatenation, so it must already end with a path
-            // separator.
-            Process.Start(Context.Parameters["TARGETDIR"].ToString() + "klantkaart.exe");
+            Process.Start(Path.Combine(Context.Parameters["TARGETDIR"].ToString(), "KlantkaartProxy.exe"));
 
             string directoryPath = @"C:\Program Files (x86)\Intersolve Technologies";
             if (Directory.Exists(directoryPath))
@@ -44,9 +42,8 @@ namespace Klantkaart
             }
 
             string assemblypath = Context.Parameters["assemblypath"];
-            // Keeps only the folder of the installer assembly, where the state file is written; a
-            // path with no backslash makes Substring throw.
-            assemblypath = assemblypath.Substring(0, assemblypath.LastIndexOf('\\'));
+            // Keeps only the folder of the installer assembly, where the state file is written.
+            assemblypath = Path.GetDirectoryName(assemblypath);
             File.Delete(Path.Combine(assemblypath, "Installer.InstallState"));
 
 

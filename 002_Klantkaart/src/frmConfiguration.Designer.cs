@@ -664,10 +664,10 @@ namespace Klantkaart
                 client.Credentials = CredentialCache.DefaultNetworkCredentials;
                 client.Send(mail);
                 data.Dispose();
+                MessageBox.Show("The log files are emailed.");
             } catch(Exception ex) {
                 MessageBox.Show(String.Format("Error in email log files: {0}", ex.ToString()));
             }
-            MessageBox.Show("The log files are emailed.");
             Close();
         }
     }

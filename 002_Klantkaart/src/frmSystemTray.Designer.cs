@@ -47,6 +47,7 @@ namespace Klantkaart
 			// 
 			this.SystemTrayContextMenu.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
 			this.configuratieToolStripMenuItem,
+			this.resetCommunicationToolStripMenuItem,
 			this.toolStripSeparator1,
 			this.afsluitenToolStripMenuItem});
 			this.SystemTrayContextMenu.Name = "SystemTrayContextMenu";
@@ -77,6 +78,8 @@ namespace Klantkaart
 			// 
 			this.resetCommunicationToolStripMenuItem.Name = "resetCommunicationToolStripMenuItem";
 			this.resetCommunicationToolStripMenuItem.Size = new System.Drawing.Size(217, 22);
+			this.resetCommunicationToolStripMenuItem.Text = "Poort kort &vrijgeven";
+			this.resetCommunicationToolStripMenuItem.Click += new System.EventHandler(this.releasePortShortlyToolStripMenuItem_Click);
 			// 
 			// timer1
 			// 
