@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using Xunit;
 
 // The forms as the program joins them; one class, so they run one after another (CSettings is shared).
+[Collection("CSettings")]
 public class FormTests
 {
     static T Field<T>(object form, string name)

@@ -74,11 +74,52 @@ public class Terminal
         }
         throw new Exception(string.Format("no frame {0:X4} code {1}", proto, code));
     }
-    public bool Silent(int timeout = 300)
+    public bool Silent(int timeout = 500)
     {
         byte[] frame;
         return !m_frames.TryTake(out frame, timeout);
     }
+
+    public static readonly byte[] TerminalAddress = { 10, 64, 64, 2 }, LocalAddress = { 10, 64, 64, 1 }, LoopBack = { 127, 0, 0, 1 };
+    static ushort Sum(IEnumerable<byte> data)
+    {
+        var bytes = data.ToArray();
+        uint sum = 0;
+        for (int i = 0; i < bytes.Length; i++) sum += (uint)(i % 2 == 0 ? bytes[i] << 8 : bytes[i]);
+        while (sum >> 16 != 0) sum = (sum & 0xFFFF) + (sum >> 16);
+        return (ushort)sum;
+    }
+    // An IPv4 datagram from the terminal; CPPP does not check the terminal's checksums
+    public void Ip(byte protocol, byte[] destination, byte[] transport)
+    {
+        int length = transport.Length + 20;
+        Send(IP, new byte[] { 0x45, 0, (byte)(length >> 8), (byte)length, 0, 0, 0x40, 0, 64, protocol, 0, 0 }
+            .Concat(TerminalAddress).Concat(destination).Concat(transport).ToArray());
+    }
+    public void Tcp(int port, byte[] destination, int destinationPort, uint seq, uint ack, byte flags, byte[] payload = null, int window = 65535, params byte[] options)
+    {
+        var segment = new byte[] { (byte)(port >> 8), (byte)port, (byte)(destinationPort >> 8), (byte)destinationPort }
+            .Concat(BigEndian(seq)).Concat(BigEndian(ack))
+            .Concat(new byte[] { (byte)((5 + options.Length / 4) << 4), flags, (byte)(window >> 8), (byte)window, 0, 0, 0, 0 })
+            .Concat(options).Concat(payload ?? new byte[0]);
+        Ip(6, destination, segment.ToArray());
+    }
+    public static byte[] BigEndian(uint value) { return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value }; }
+    public static uint Number(byte[] data, int offset) { return (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]); }
+    // The next datagram to the terminal, its IP and transport checksums checked; the transport part
+    public byte[] ExpectIp(byte protocol, int timeout = 5000)
+    {
+        byte[] packet = Expect(IP, -1, timeout);
+        Assert.Equal(0xFFFF, Sum(packet.Take(20)));
+        Assert.Equal(protocol, packet[9]);
+        Assert.Equal(TerminalAddress, packet.Skip(16).Take(4));
+        byte[] transport = packet.Skip(20).ToArray();
+        var pseudo = packet.Skip(12).Take(8).Concat(new byte[] { 0, protocol, (byte)(transport.Length >> 8), (byte)transport.Length });
+        Assert.Equal(0xFFFF, Sum(pseudo.Concat(transport)));
+        return transport;
+    }
+    public static byte Flags(byte[] segment) { return segment[13]; }
+    public static byte[] Payload(byte[] segment) { return segment.Skip((segment[12] >> 4) * 4).ToArray(); }
 
     // LCP and IPCP as a terminal negotiates them, up to an open link
     public void LinkUp()

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Klantkaart
@@ -26,7 +30,7 @@ namespace Klantkaart
 		public static readonly byte[] TERMINAL_ADDRESS = { 10, 64, 64, 2 };
 
 		// Eén lock voor de toestand en de volgorde van de frames (seriële thread en sockets)
-		protected object m_lock = new object();
+		internal object m_lock = new object();
 		protected object m_logLock = new object();
 		protected List<byte> m_frame = new List<byte>();
 		protected bool m_bEscape;
@@ -36,10 +40,21 @@ namespace Klantkaart
 		protected byte m_iID;
 		protected uint m_uMagic = (uint)new Random().Next();
 		protected StreamWriter m_log;
+		// TCP verbindingen van de terminal, op bronpoort en bestemming
+		protected Dictionary<string, CConnection> m_connections = new Dictionary<string, CConnection>();
+		protected System.Threading.Timer m_retransmit;
+		protected ushort m_iIpID;
 
 		public CPPP(frmSystemTray form)
 		{
 			Log("Klantkaart gestart");
+			m_retransmit = new System.Threading.Timer(delegate
+			{
+				lock(m_lock)
+				{
+					foreach(CConnection connection in new List<CConnection>(m_connections.Values)) connection.Retransmit();
+				}
+			}, null, 1000, 1000);
 		}
 		public bool IsConnected
 		{
@@ -225,10 +240,11 @@ namespace Klantkaart
 			if(m_bConnected) Log("Verbinding met terminal verbroken");
 			m_bConnected = m_bLcpAckSent = m_bLcpAckReceived = m_bIpcpAckSent = m_bIpcpAckReceived = false;
 			m_bMagic = true;
+			foreach(CConnection connection in new List<CConnection>(m_connections.Values)) connection.Close();
 			SetState(pppIOState.PPP_IO_STATE_DISCONNECTED);
 		}
 		// Alleen wijzigingen melden
-		protected void SetState(pppIOState state)
+		internal void SetState(pppIOState state)
 		{
 			if(state == m_state) return;
 			m_state = state;
@@ -236,10 +252,146 @@ namespace Klantkaart
 			if(handler != null) handler(state);
 		}
 
-		// IP datagrammen van de terminal
+		// IP datagrammen van de terminal: TCP naar het netwerk, DNS naar het eigen adres
 		protected void IpIn(byte[] packet)
 		{
-			Log(String.Format("IP datagram van {0} bytes genegeerd", packet.Length));
+			int iHeader = (packet.Length > 0 ? packet[0] & 0x0F : 0) * 4;
+			int iLength = packet.Length >= 20 ? Math.Min(packet.Length, packet[2] << 8 | packet[3]) : 0;
+			if(!m_bConnected || packet.Length < 20 || packet[0] >> 4 != 4 || iHeader < 20 || iLength < iHeader + 8)
+			{
+				Log(String.Format("IP datagram van {0} bytes genegeerd", packet.Length));
+				return;
+			}
+			byte[] source = Slice(packet, 12, 4), destination = Slice(packet, 16, 4), data = Slice(packet, iHeader, iLength - iHeader);
+			int iSourcePort = data[0] << 8 | data[1], iPort = data[2] << 8 | data[3];
+			if(packet[9] == 6 && data.Length >= 20)
+			{
+				uint seq = (uint)(data[4] << 24 | data[5] << 16 | data[6] << 8 | data[7]);
+				uint ack = (uint)(data[8] << 24 | data[9] << 16 | data[10] << 8 | data[11]);
+				int iOffset = Math.Min(data.Length, (data[12] >> 4) * 4);
+				byte flags = data[13];
+				int iWindow = data[14] << 8 | data[15];
+				string szKey = String.Format("{0}>{1}:{2}", iSourcePort, new IPAddress(destination), iPort);
+				CConnection connection;
+				if(m_connections.TryGetValue(szKey, out connection)) connection.Segment(flags, seq, ack, iWindow, Slice(data, iOffset, data.Length - iOffset));
+				else if((flags & (CConnection.SYN | CConnection.ACK | CConnection.RST | CConnection.FIN)) == CConnection.SYN)
+				{
+					// MSS van de terminal uit de opties, anders 536
+					int iMss = 536;
+					for(int i = 20; i + 1 < iOffset && data[i] != 0; i += data[i] == 1 ? 1 : Math.Max(2, (int)data[i + 1]))
+					{
+						if(data[i] == 2 && i + 3 < iOffset) iMss = data[i + 2] << 8 | data[i + 3];
+					}
+					SetState(pppIOState.PPP_IO_STATE_SENDING);
+					m_connections[szKey] = new CConnection(this, source, iSourcePort, new IPAddress(destination), iPort, seq, iWindow, iMss);
+				}
+				else if((flags & CConnection.RST) == 0)
+				{
+					// Onbekende verbinding: RST
+					List<byte> reset = new List<byte> { data[2], data[3], data[0], data[1] };
+					reset.AddRange(BigEndian((flags & CConnection.ACK) != 0 ? ack : 0));
+					reset.AddRange(BigEndian(seq + (uint)(data.Length - iOffset) + ((flags & (CConnection.SYN | CConnection.FIN)) != 0 ? 1u : 0u)));
+					reset.AddRange(new byte[] { 0x50, CConnection.RST | CConnection.ACK, 0, 0, 0, 0, 0, 0 });
+					SendIp(6, destination, source, reset, 16);
+				}
+			}
+			else if(packet[9] == 17 && iPort == 53 && new IPAddress(destination).Equals(new IPAddress(LOCAL_ADDRESS)))
+			{
+				ThreadPool.QueueUserWorkItem(delegate { DnsAnswer(source, iSourcePort, Slice(data, 8, data.Length - 8)); });
+			}
+			else Log(String.Format("IP datagram protocol {0} naar {1}:{2} genegeerd", packet[9], new IPAddress(destination), iPort));
+		}
+		// Een A vraag beantwoorden uit Dns.GetHostAddresses van deze PC; onbekende naam: NXDOMAIN
+		protected void DnsAnswer(byte[] terminal, int iPort, byte[] query)
+		{
+			List<byte> answer;
+			try
+			{
+				List<string> labels = new List<string>();
+				int i = 12;
+				for(; query[i] != 0; i += query[i] + 1) labels.Add(Encoding.ASCII.GetString(query, i + 1, query[i]));
+				bool bTypeA = query[i + 1] == 0 && query[i + 2] == 1;
+				answer = new List<byte>(Slice(query, 0, i + 5));
+				answer[2] = (byte)(0x80 | query[2] & 0x01);
+				answer[3] = 0x80;
+				answer[6] = answer[7] = answer[8] = answer[9] = answer[10] = answer[11] = 0;
+				try
+				{
+					foreach(IPAddress address in Dns.GetHostAddresses(String.Join(".", labels)))
+					{
+						if(!bTypeA || address.AddressFamily != AddressFamily.InterNetwork) continue;
+						answer.AddRange(new byte[] { 0xC0, 0x0C, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4 });
+						answer.AddRange(address.GetAddressBytes());
+						answer[7]++;
+					}
+				}
+				catch(SocketException)
+				{
+					answer[3] |= 3;
+				}
+				Log(String.Format("DNS {0}: {1} adres(sen)", String.Join(".", labels), answer[7]));
+			}
+			catch(Exception)
+			{
+				Log("DNS vraag niet te lezen");
+				return;
+			}
+			List<byte> udp = new List<byte> { 0, 53, (byte)(iPort >> 8), (byte)iPort, (byte)((answer.Count + 8) >> 8), (byte)(answer.Count + 8), 0, 0 };
+			udp.AddRange(answer);
+			lock(m_lock)
+			{
+				if(m_bConnected) SendIp(17, LOCAL_ADDRESS, terminal, udp, 6);
+			}
+		}
+		internal void Remove(CConnection connection)
+		{
+			foreach(KeyValuePair<string, CConnection> pair in m_connections)
+			{
+				if(pair.Value == connection)
+				{
+					m_connections.Remove(pair.Key);
+					break;
+				}
+			}
+			if(m_connections.Count == 0 && m_bConnected) SetState(pppIOState.PPP_IO_STATE_IDLE);
+		}
+		// IP datagram naar de terminal, met de checksum van het transport (pseudo header) en van IP
+		internal void SendIp(byte protocol, byte[] source, byte[] destination, List<byte> transport, int iChecksum)
+		{
+			List<byte> pseudo = new List<byte>(source);
+			pseudo.AddRange(destination);
+			pseudo.AddRange(new byte[] { 0, protocol, (byte)(transport.Count >> 8), (byte)transport.Count });
+			pseudo.AddRange(transport);
+			ushort sum = Checksum(pseudo);
+			transport[iChecksum] = (byte)(sum >> 8);
+			transport[iChecksum + 1] = (byte)sum;
+			int iLength = transport.Count + 20;
+			m_iIpID++;
+			List<byte> packet = new List<byte> { 0x45, 0, (byte)(iLength >> 8), (byte)iLength, (byte)(m_iIpID >> 8), (byte)m_iIpID, 0x40, 0, 64, protocol, 0, 0 };
+			packet.AddRange(source);
+			packet.AddRange(destination);
+			sum = Checksum(packet);
+			packet[10] = (byte)(sum >> 8);
+			packet[11] = (byte)sum;
+			packet.AddRange(transport);
+			SendFrame(PROTO_IP, packet);
+		}
+		protected static ushort Checksum(List<byte> data)
+		{
+			uint sum = 0;
+			for(int i = 0; i < data.Count; i += 2) sum += (uint)(data[i] << 8 | (i + 1 < data.Count ? data[i + 1] : 0));
+			while(sum >> 16 != 0) sum = (sum & 0xFFFF) + (sum >> 16);
+			return (ushort)~sum;
+		}
+		internal static byte[] BigEndian(uint value)
+		{
+			return new byte[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+		}
+		protected static byte[] Slice(byte[] data, int iStart, int iCount)
+		{
+			byte[] slice = new byte[Math.Max(0, iCount)];
+			Array.Copy(data, iStart, slice, 0, slice.Length);
+			return slice;
 		}
 
 		protected void SendControl(ushort proto, byte code, byte id, IEnumerable<byte> data)
