@@ -25,6 +25,13 @@ public class RelayTests
         CSettings.ProxyServerUsername = "user";
         CSettings.ProxyServerPassword = "pass";
     }
+    static TcpListener Listen(out int port)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        return listener;
+    }
     static byte[] Read(NetworkStream stream, int count)
     {
         var data = new byte[count];
@@ -53,9 +60,8 @@ public class RelayTests
     public void SessionRelaysBothWaysAndCloses()
     {
         Proxy(false);
-        var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        int port = ((IPEndPoint)server.LocalEndpoint).Port;
+        int port;
+        var server = Listen(out port);
         var terminal = new Terminal();
         terminal.LinkUp();
         uint seq = Open(terminal, port);
@@ -102,9 +108,8 @@ public class RelayTests
     public void ResetsForClosedPortsAndFromTheTerminal()
     {
         Proxy(false);
-        var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        int port = ((IPEndPoint)server.LocalEndpoint).Port;
+        int port;
+        var server = Listen(out port);
         var terminal = new Terminal();
         terminal.LinkUp();
         Open(terminal, port);
@@ -122,9 +127,8 @@ public class RelayTests
     [Fact]
     public void HttpAndSocks5ProxiesAreSpokenToAndARefusalResets()
     {
-        var proxy = new TcpListener(IPAddress.Loopback, 0);
-        proxy.Start();
-        int port = ((IPEndPoint)proxy.LocalEndpoint).Port;
+        int port;
+        var proxy = Listen(out port);
         var terminal = new Terminal();
         terminal.LinkUp();
 
