@@ -213,8 +213,7 @@ namespace Klantkaart
 		}
 		protected byte[] MagicNumber()
 		{
-			uint magic = m_bMagic ? m_uMagic : 0;
-			return new byte[] { (byte)(magic >> 24), (byte)(magic >> 16), (byte)(magic >> 8), (byte)magic };
+			return BigEndian(m_bMagic ? m_uMagic : 0);
 		}
 		protected void SendRequest(ushort proto)
 		{
