@@ -27,7 +27,12 @@ public class FormTests
             tray.Show();
             Assert.Same(tray, CSettings.SystemTrayForm);
             Assert.False(Field<Timer>(tray, "timer1").Enabled);
-            Field<CPPP>(tray, "m_ppp").SerialIn(Terminal.Encode(Terminal.LCP, Terminal.Control(1, 1)));
+            // The pipe thread does not keep the process alive once the form is closed another way
+            Assert.True(((System.Threading.Thread)typeof(frmSystemTray).GetField("m_namedPipeServer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).IsBackground);
+            // Bytes from the serial event thread while the UI thread waits for that thread, as closing the port does
+            var serialEvent = new System.Threading.Thread(() => Field<CPPP>(tray, "m_ppp").SerialIn(Terminal.Encode(Terminal.LCP, Terminal.Control(1, 1)))) { IsBackground = true };
+            serialEvent.Start();
+            Assert.True(serialEvent.Join(5000));
             Assert.Equal(pppIOState.PPP_IO_STATE_READING, Field<pppIOState>(tray, "m_state"));
         }
         finally

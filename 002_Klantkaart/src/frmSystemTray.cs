@@ -113,6 +113,8 @@ namespace Klantkaart
 					// Remember whether the port was open, because it has to be closed to change
 					// the baud rate and is reopened afterwards.
 					bool open = Fixers[ui].IsOpen;
+					// serialPort1 likewise, when it holds the connection
+					bool mainOpen = ui == 0 && serialPort1.IsOpen;
 					try
 					{
 						if(ui == 0)
@@ -131,6 +133,7 @@ namespace Klantkaart
 						// Fixer op poort 0 komt overeen met serialPort1
 						// en die moet zelf geconfigureerd worden
 						serialPort1.BaudRate = value;
+						if(mainOpen) serialPort1.Open();
 					}
 					Fixers[ui].BaudRate((uint)value);
 					if(open)
@@ -164,7 +167,8 @@ namespace Klantkaart
 
 			m_namedPipeServer = new System.Threading.Thread(namedPipeServer);
 			// Background thread that answers a second copy of the program; it runs until the field
-			// is set to null on exit.
+			// is set to null on exit, and does not keep the process alive when the form closes otherwise.
+			m_namedPipeServer.IsBackground = true;
 			m_namedPipeServer.Start();
 		}
 		private void namedPipeServer(object data)
@@ -197,20 +201,27 @@ namespace Klantkaart
 			if(iFixerID >= 0 && iFixerID <= m_iMaxFixer && iFixerID <= 20)
 			{
 				// Only the first port that receives data while serialPort1 is closed becomes the
-				// main port.
-				if(!serialPort1.IsOpen)
+				// main port; the fixers' threads check and take it over one at a time.
+				lock(Fixers)
 				{
-					// Poort waarop data binnenkomt overnemen als hoofdpoort
-					try
+					if(!serialPort1.IsOpen)
 					{
-						m_iCurrentFixer = iFixerID;
-						// The fixer releases the port before serialPort1 opens it, since a serial
-						// port can only be open once.
-						Fixers[m_iCurrentFixer].Close();
-						serialPort1.PortName = Fixers[m_iCurrentFixer].PortName;
-						serialPort1.Open();
+						// Poort waarop data binnenkomt overnemen als hoofdpoort
+						try
+						{
+							m_iCurrentFixer = iFixerID;
+							// The fixer releases the port before serialPort1 opens it, since a serial
+							// port can only be open once.
+							Fixers[m_iCurrentFixer].Close();
+							serialPort1.PortName = Fixers[m_iCurrentFixer].PortName;
+							serialPort1.Open();
+						}
+						catch
+						{
+							// Hoofdpoort niet te openen: de fixer houdt de poort weer vast
+							try { Fixers[m_iCurrentFixer].Open(""); } catch{}
+						}
 					}
-					catch{}
 				}
 			}
 		}
@@ -218,7 +229,7 @@ namespace Klantkaart
 		{
 			// Alles uit lezen
 			byte[] buffer = new byte[serialPort1.BytesToRead];
-			serialPort1.Read(buffer, 0, (int)buffer.Length);
+			Array.Resize(ref buffer, serialPort1.Read(buffer, 0, (int)buffer.Length));
 			// The list is presized with whatever has arrived since the read; AddRange adds the
 			// bytes that were read.
 			List<byte> list = new List<byte>(serialPort1.BytesToRead);
@@ -239,8 +250,9 @@ namespace Klantkaart
 			{
 				// Create a new instance of SetModeCallback
 				SetModeCallback d = new SetModeCallback(SetWindowMode);
-				// Called from the serial event thread, so the form is updated on the UI thread.
-				Invoke(d, new object[] { state });
+				// Called from the serial event thread, so the form is updated on the UI thread; without
+				// waiting for it, as the UI thread may be waiting for this thread while closing the port.
+				BeginInvoke(d, new object[] { state });
 			}
 			else
 			{
