@@ -629,7 +629,7 @@ namespace Klantkaart
             if (!String.IsNullOrEmpty(CurrentFileName)) {
                 StreamReader stream = new StreamReader(new FileStream(CurrentFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 lstLogFileContent.Items.Clear();
-                for (string szLine; !String.IsNullOrEmpty(szLine = stream.ReadLine()); ) lstLogFileContent.Items.Add(szLine);
+                for (string szLine; (szLine = stream.ReadLine()) != null; ) lstLogFileContent.Items.Add(szLine);
                 stream.Close();
             }
         }
@@ -638,7 +638,7 @@ namespace Klantkaart
             if (MessageBox.Show("Verstuur log files naar support?", "Email log files", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             try {
                 MailMessage mail = new MailMessage(CSettings.ClientEmail, CSettings.SupportEmail, "Klantkaart log bestanden", "Hierbij de log bestanden");
-                String szFileName = String.Format("{0}\\LOG\\LOG.ZIP", Application.StartupPath);
+                String szFileName = String.Format("{0}\\LOG\\LOG.GZ", Application.StartupPath);
                 FileStream zipStream = new FileStream(szFileName, FileMode.Create, FileAccess.Write);
                 GZipStream gzipStream = new GZipStream(zipStream, CompressionMode.Compress, true);
                 StreamWriter writer = new StreamWriter(gzipStream);
@@ -647,7 +647,7 @@ namespace Klantkaart
                 foreach (FileInfo fileItem in Files) {
                     writer.WriteLine(fileItem.Name);
                     StreamReader stream = new StreamReader(new FileStream(fileItem.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-                    for (string szLine; !String.IsNullOrEmpty(szLine = stream.ReadLine()); ) writer.WriteLine(szLine);
+                    for (string szLine; (szLine = stream.ReadLine()) != null; ) writer.WriteLine(szLine);
                     stream.Close();
                     writer.WriteLine("----------------------------------------------------------------------------------------------------");
                 }
@@ -662,8 +662,11 @@ namespace Klantkaart
                 mail.Attachments.Add(data);
                 SmtpClient client = new SmtpClient(CSettings.EmailServer);
                 client.Credentials = CredentialCache.DefaultNetworkCredentials;
-                client.Send(mail);
-                data.Dispose();
+                try {
+                    client.Send(mail);
+                } finally {
+                    data.Dispose();
+                }
                 MessageBox.Show("The log files are emailed.");
             } catch(Exception ex) {
                 MessageBox.Show(String.Format("Error in email log files: {0}", ex.ToString()));
