@@ -22,11 +22,11 @@ namespace Klantkaart
 			this.configuratieToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
 			this.afsluitenToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-			this.resetCommunicationToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+			this.releasePortShortlyToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.timer1 = new System.Windows.Forms.Timer(this.components);
 			this.pictureBox1 = new System.Windows.Forms.PictureBox();
 			this.timerFade = new System.Windows.Forms.Timer(this.components);
-			this.timer = new System.Windows.Forms.Timer(this.components);
+			this.timerLogRotate = new System.Windows.Forms.Timer(this.components);
 			this.SystemTrayContextMenu.SuspendLayout();
 			((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
 			this.SuspendLayout();
@@ -47,7 +47,7 @@ namespace Klantkaart
 			// 
 			this.SystemTrayContextMenu.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
 			this.configuratieToolStripMenuItem,
-			this.resetCommunicationToolStripMenuItem,
+			this.releasePortShortlyToolStripMenuItem,
 			this.toolStripSeparator1,
 			this.afsluitenToolStripMenuItem});
 			this.SystemTrayContextMenu.Name = "SystemTrayContextMenu";
@@ -74,12 +74,12 @@ namespace Klantkaart
 			this.afsluitenToolStripMenuItem.Text = "&Close";
 			this.afsluitenToolStripMenuItem.Click += new System.EventHandler(this.afsluitenToolStripMenuItem_Click);
 			// 
-			// resetCommunicationToolStripMenuItem
+			// releasePortShortlyToolStripMenuItem
 			// 
-			this.resetCommunicationToolStripMenuItem.Name = "resetCommunicationToolStripMenuItem";
-			this.resetCommunicationToolStripMenuItem.Size = new System.Drawing.Size(217, 22);
-			this.resetCommunicationToolStripMenuItem.Text = "Poort kort &vrijgeven";
-			this.resetCommunicationToolStripMenuItem.Click += new System.EventHandler(this.releasePortShortlyToolStripMenuItem_Click);
+			this.releasePortShortlyToolStripMenuItem.Name = "releasePortShortlyToolStripMenuItem";
+			this.releasePortShortlyToolStripMenuItem.Size = new System.Drawing.Size(217, 22);
+			this.releasePortShortlyToolStripMenuItem.Text = "Poort kort &vrijgeven";
+			this.releasePortShortlyToolStripMenuItem.Click += new System.EventHandler(this.releasePortShortlyToolStripMenuItem_Click);
 			// 
 			// timer1
 			// 
@@ -100,11 +100,11 @@ namespace Klantkaart
 			this.timerFade.Interval = 50;
 			this.timerFade.Tick += new System.EventHandler(this.timerFade_Tick);
 			// 
-			// timer
+			// timerLogRotate
 			// 
-			this.timer.Enabled = true;
-			this.timer.Interval = 86400000;
-			this.timer.Tick += new System.EventHandler(this.LogRotate_Tick);
+			this.timerLogRotate.Enabled = true;
+			this.timerLogRotate.Interval = 86400000;
+			this.timerLogRotate.Tick += new System.EventHandler(this.LogRotate_Tick);
 			// 
 			// frmSystemTray
 			// 
@@ -141,7 +141,7 @@ namespace Klantkaart
 		private System.Windows.Forms.Timer timer1;
 		private System.Windows.Forms.PictureBox pictureBox1;
 		private System.Windows.Forms.Timer timerFade;
-		private System.Windows.Forms.Timer timer;
-		private System.Windows.Forms.ToolStripMenuItem resetCommunicationToolStripMenuItem;
+		private System.Windows.Forms.Timer timerLogRotate;
+		private System.Windows.Forms.ToolStripMenuItem releasePortShortlyToolStripMenuItem;
 	}
 }
