@@ -28,8 +28,7 @@ namespace Klantkaart
 							// The current directory is set so that the relative file name resolves
 							// to the program folder.
 							Directory.SetCurrentDirectory(Application.StartupPath);
-							ProcessStartInfo psi = new ProcessStartInfo { FileName = "KlantkaartProxy.exe" };
-							Process.Start(psi);
+							Process.Start("KlantkaartProxy.exe");
 						} catch(Exception e)
 						{
 							MessageBox.Show(e.Message);
@@ -44,7 +43,6 @@ namespace Klantkaart
 			using (Mutex mutex = new Mutex(true, "Klantkaart software", out createdNew)) {
 				if (createdNew)
 				{
-					// Main code will go here
 					Application.EnableVisualStyles();
 	    			Application.SetCompatibleTextRenderingDefault(false);
 	    			Application.Run(new frmSystemTray());

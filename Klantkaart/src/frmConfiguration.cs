@@ -503,7 +503,7 @@ namespace Klantkaart
 
         private bool m_bLoaded;
         private string CurrentFileName {
-            get { return lstLogFiles.SelectedItem == null ? (string)null : String.Format("{0}\\LOG\\{1}", Application.StartupPath, lstLogFiles.SelectedItem.ToString()); }
+            get { return lstLogFiles.SelectedItem == null ? null : String.Format("{0}\\LOG\\{1}", Application.StartupPath, lstLogFiles.SelectedItem.ToString()); }
         }
         #endregion
 

@@ -196,9 +196,8 @@ namespace Klantkaart
 		// Receiving charater info outside of this class and thread context
 		public void ReceivedBytes(uint iFixerID)
 		{
-			// iFixerID is unsigned, so the first test always holds; the index must also be no
-			// higher than m_iMaxFixer.
-			if(iFixerID >= 0 && iFixerID <= m_iMaxFixer && iFixerID <= 20)
+			// The index must be no higher than m_iMaxFixer.
+			if(iFixerID <= m_iMaxFixer && iFixerID <= 20)
 			{
 				// Only the first port that receives data while serialPort1 is closed becomes the
 				// main port; the fixers' threads check and take it over one at a time.
@@ -229,7 +228,7 @@ namespace Klantkaart
 		{
 			// Alles uit lezen
 			byte[] buffer = new byte[serialPort1.BytesToRead];
-			Array.Resize(ref buffer, serialPort1.Read(buffer, 0, (int)buffer.Length));
+			Array.Resize(ref buffer, serialPort1.Read(buffer, 0, buffer.Length));
 			// The list is presized with whatever has arrived since the read; AddRange adds the
 			// bytes that were read.
 			List<byte> list = new List<byte>(serialPort1.BytesToRead);
@@ -238,7 +237,7 @@ namespace Klantkaart
 		}
 		protected bool SendData(List<byte> dataout)
 		{
-			serialPort1.Write(dataout.ToArray(), 0, (int)dataout.Count);
+			serialPort1.Write(dataout.ToArray(), 0, dataout.Count);
 			return true;
 		}
 
@@ -308,7 +307,7 @@ namespace Klantkaart
 		{
 			// The balloon is shown only once per run, and only when the state is at or past
 			// DISCONNECTED in enum order.
-			if(!m_bBalloonShowed && (uint)m_state >= (uint)pppIOState.PPP_IO_STATE_DISCONNECTED)
+			if(!m_bBalloonShowed && m_state >= pppIOState.PPP_IO_STATE_DISCONNECTED)
 			{
 				SystemTrayIcon.Visible = false;
 				SystemTrayIcon.BalloonTipText = SystemTrayIcon.Text; // set balloon tip text
