@@ -9,7 +9,7 @@ public class InstallerTests
     class CommittedInstaller : InstallerClass
     {
         // Mono's Installer.Commit does not call OnCommitted: call it as Windows would
-        public void Committed() { OnCommitted(new Hashtable()); }
+        public void CallOnCommitted() { OnCommitted(new Hashtable()); }
     }
 
     static string NewFolder(params string[] subfolders)
@@ -44,7 +44,7 @@ public class InstallerTests
         File.WriteAllText(Path.Combine(dir, "Installer.InstallState"), "state");
         var installer = new CommittedInstaller { Context = new InstallContext() };
         installer.Context.Parameters["assemblypath"] = Path.Combine(dir, "Installer.dll");
-        installer.Committed();
+        installer.CallOnCommitted();
         Assert.False(File.Exists(Path.Combine(dir, "Installer.InstallState")));
         Directory.Delete(dir, true);
     }
